@@ -122,7 +122,7 @@ namespace BranoRex.Core
                     if (Plugin.ColorizeNames?.Value ?? true)
                     {
                         var color = Plugin.NameColor?.Value ?? "#FF0000";
-                        text = $"<color={(color.StartsWith("#") ? color : "#" + color)}>{text}</color>";
+                        text = $"<color={(color.StartsWith('#') ? color : "#" + color)}>{text}</color>";
                     }
                     return true;
                 }
