@@ -21,8 +21,8 @@ namespace BranoRex.Patches
             // __result keeps the game's value.
             try
             {
-                if (NameTable.TryGet(key.Key, out var ruText))
-                    __result = ruText;
+                if (NameTable.TryGet(key.Key, out var text))
+                    __result = text;
             }
             catch (Exception ex)
             {
@@ -40,8 +40,8 @@ namespace BranoRex.Patches
         {
             try
             {
-                if (NameTable.TryGet(guid, out var ruText))
-                    __result = ruText;
+                if (NameTable.TryGet(guid, out var text))
+                    __result = text;
             }
             catch (Exception ex)
             {
